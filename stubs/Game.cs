@@ -31,17 +31,12 @@ public class Item : ScriptableObject
     public GameObject itemObject;
     public int price;
     public bool purchasable;
-    public byte id;
 }
 
 public class ItemDatabase : SingletonAsset<ItemDatabase>
 {
     public readonly List<Item> Objects = new List<Item>();
-    public void AddRuntimeEntry(Item item)
-    {
-        item.id = (byte)Objects.Count;
-        Objects.Add(item);
-    }
+    public void AddRuntimeEntry(Item item) => Objects.Add(item);
 }
 
 public class ItemInstanceData

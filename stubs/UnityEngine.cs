@@ -67,8 +67,7 @@ namespace UnityEngine
         // Clones a GameObject with its children and components, then wakes the copies.
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is Component c) return (T)(Object)Instantiate(c.gameObject).components[c.gameObject.components.IndexOf(c)];
-            if (!(original is GameObject go)) return (T)original.Copy();
+            var go = (GameObject)(Object)original;
             var copy = go.CloneTree(null);
             copy.name = go.name + "(Clone)";
             foreach (var b in copy.GetComponentsInChildren<Behaviour>()) Engine.Awake(b);
@@ -86,7 +85,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -222,8 +220,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -251,7 +247,6 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
@@ -438,7 +433,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void Apply() { } // no GPU to upload to
     }
