@@ -70,7 +70,7 @@ namespace UnityEngine
             var go = (GameObject)(Object)original;
             var copy = go.CloneTree(null);
             copy.name = go.name + "(Clone)";
-            foreach (var b in copy.GetComponentsInChildren<Behaviour>()) Engine.Awake(b);
+            foreach (var b in copy.GetComponentsInChildren<Behaviour>().Where(b => b.gameObject.activeInHierarchy)) Engine.Awake(b);
             return (T)(Object)copy;
         }
     }
