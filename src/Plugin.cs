@@ -221,7 +221,7 @@ public class Plugin : BaseUnityPlugin, IOnEventCallback
         if (Input.GetKeyDown(KeyCode.DownArrow)) menuIndex = (menuIndex + 1) % keyEntries.Length;
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) rebinding = true;
         if (Input.GetKeyDown(KeyCode.Backspace))
-            keyEntries[menuIndex].Value = (KeyCode)keyEntries[menuIndex].DefaultValue;
+            TryAssign(menuIndex, (KeyCode)keyEntries[menuIndex].DefaultValue);
     }
 
     static void TryAssign(int index, KeyCode k)

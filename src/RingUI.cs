@@ -1,7 +1,8 @@
 /*
  * Draws a circular progress ring at a screen point using two textures that share one 96-pixel ring
  * mask. The track texture is built once. The arc texture is rebuilt only when progress changes
- * noticeably. Draw tints both textures through GUI.color, so one white mask serves any colour.
+ * noticeably or reaches 1. Draw tints both textures through GUI.color, so one white mask serves
+ * any colour.
  * KeyCap draws a framed label box sized to its text.
  */
 using UnityEngine;
@@ -95,8 +96,8 @@ internal static class RingUI
     private static void UpdateArc(float progress)
     {
         // Changes under 0.004 skip the per-pixel loop and the texture upload, so a slowly filling
-        // ring is not re-uploaded every frame.
-        if (Mathf.Abs(progress - lastProgress) < 0.004f) return;
+        // ring is not re-uploaded every frame. Reaching 1 always rebuilds, so a full ring has no gap.
+        if (Mathf.Abs(progress - lastProgress) < 0.004f && (progress < 1f || lastProgress >= 1f)) return;
         lastProgress = progress;
 
         for (int i = 0; i < buffer.Length; i++)

@@ -165,7 +165,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         if (Input.GetKeyDown(KeyCode.UpArrow)) menuIndex = (menuIndex + keyEntries.Length - 1) % keyEntries.Length;
         if (Input.GetKeyDown(KeyCode.DownArrow)) menuIndex = (menuIndex + 1) % keyEntries.Length;
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) rebinding = true;
-        if (Input.GetKeyDown(KeyCode.Backspace)) keyEntries[menuIndex].Value = (KeyCode)keyEntries[menuIndex].DefaultValue;
+        if (Input.GetKeyDown(KeyCode.Backspace)) TryAssign(menuIndex, (KeyCode)keyEntries[menuIndex].DefaultValue);
     }
 
     private static void TryAssign(int index, KeyCode k)
@@ -723,6 +723,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         Shape(PrimitiveType.Cylinder, head, new Vector3(0f, -0.055f, 0.062f), new Vector3(0.03f, 0.006f, 0.03f), ledOff, 0f, 0.8f, false).transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
         // The one functional LED, recolored at runtime.
         var led = Shape(PrimitiveType.Sphere, head, new Vector3(-0.055f, -0.05f, 0.064f), new Vector3(0.024f, 0.024f, 0.024f), new Color(0.2f, 0.03f, 0.03f), 0f, 0.9f, false).GetComponent<Renderer>();
+        if (s.ledMat != null) Object.Destroy(s.ledMat); // the material of the geometry this rebuild replaces
         s.ledMat = null;
         if (led != null && led.sharedMaterial != null)
         {
@@ -754,6 +755,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         if (stands.TryGetValue(id, out var s))
         {
             if (s.root != null) Object.Destroy(s.root.gameObject);
+            if (s.ledMat != null) Object.Destroy(s.ledMat);
             stands.Remove(id);
             Log.LogInfo("[Stand] Tripod removed.");
         }
