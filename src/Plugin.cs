@@ -201,7 +201,7 @@ public class Plugin : BaseUnityPlugin, IOnEventCallback
                     case KeyCode.Mouse1:
                         continue;
                 }
-                if ((int)k >= 330) continue;
+                if (k >= KeyCode.JoystickButton0) continue;
                 if (Input.GetKeyDown(k))
                 {
                     TryAssign(menuIndex, k);
@@ -618,7 +618,7 @@ public class Plugin : BaseUnityPlugin, IOnEventCallback
         Color ok = new Color(0.55f, 0.9f, 0.6f);
 
         float h = s.height;
-        float t = Mathf.InverseLerp(0.5f, MaxHeight, h);
+        float t = Mathf.InverseLerp(MinHeight, MaxHeight, h);
 
         float hipY = Mathf.Lerp(0.42f, 0.7f, t);
         float topY = h - 0.2f;

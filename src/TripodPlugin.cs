@@ -443,7 +443,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         {
             if (c.isHeld) continue;
             if (c.GetComponent<MountedCamera>() == null) continue;
-            if (Vector3.Distance(c.transform.position, point) < 1f) return c;
+            if (Vector3.Distance(c.transform.position, point) < OnStandRange) return c;
         }
         return null;
     }
@@ -475,7 +475,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
             foreach (var c in cams)
             {
                 if (c.isHeld) continue;
-                if (Vector3.Distance(c.transform.position, head) >= 1f) continue;
+                if (Vector3.Distance(c.transform.position, head) >= OnStandRange) continue;
                 if (c.recording) { rec = true; break; }
             }
             s.recording = rec;
@@ -510,7 +510,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         string id;
         var stand = NearestStand(MainCamera.instance.transform.position, UseRange, out id);
         if (stand == null) return;
-        var cam = FindCameraNear(Head(stand), 1f);
+        var cam = FindCameraNear(Head(stand), OnStandRange);
         if (cam == null) { Say(CWLang.Get(CWText.NoCameraOn)); return; }
         if (cam.recording) { Say(CWLang.Get(CWText.AlreadyRecording)); return; }
         if (!cam.HasFilmLeft) { Say(CWLang.Get(CWText.NoFilm)); return; }
@@ -524,7 +524,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         string id = timerStandId;
         timerEnd = 0f; timerStandId = null;
         if (id == null || !stands.TryGetValue(id, out var s) || s.root == null) return;
-        var cam = FindCameraNear(Head(s), 1f);
+        var cam = FindCameraNear(Head(s), OnStandRange);
         if (cam == null) { Say(CWLang.Get(CWText.NoCameraOn)); return; }
         if (cam.recording) return;
         if (!cam.HasFilmLeft) { Say(CWLang.Get(CWText.NoFilm)); return; }
@@ -548,7 +548,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         if (autoStopAt <= 0f || Time.unscaledTime < autoStopAt) return;
         autoStopAt = 0f;
         if (autoStopStandId == null || !stands.TryGetValue(autoStopStandId, out var s) || s.root == null) return;
-        var cam = FindCameraNear(Head(s), 1f);
+        var cam = FindCameraNear(Head(s), OnStandRange);
         if (cam != null && cam.recording)
         {
             Log.LogInfo("[Stand] Auto-stop.");
@@ -561,7 +561,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         foreach (var c in Object.FindObjectsByType<VideoCamera>(FindObjectsSortMode.None))
         {
             if (c.isHeld || !c.recording) continue;
-            if (Vector3.Distance(c.transform.position, point) < 1f) return c;
+            if (Vector3.Distance(c.transform.position, point) < OnStandRange) return c;
         }
         return null;
     }
@@ -838,7 +838,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
             if (c.isHeld) continue;
             var mc = c.GetComponent<MountedCamera>();
             if (mc == null) continue;
-            if (Vector3.Distance(c.transform.position, head) < 1f) mounted.Add(mc);
+            if (Vector3.Distance(c.transform.position, head) < OnStandRange) mounted.Add(mc);
         }
         // Height changed the leg geometry, so everything is rebuilt.
         // Tilt alone goes through the head's rotation (see UpdateHead).
@@ -909,7 +909,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         string id;
         var stand = NearestStand(MainCamera.instance.transform.position, UseRange, out id);
         if (stand == null) return;
-        var cam = FindCameraNear(Head(stand), 1f);
+        var cam = FindCameraNear(Head(stand), OnStandRange);
         if (cam == null) { Say(CWLang.Get(CWText.NoCameraOn)); return; }
         var data = DataOf(cam);
         var handler = RetrievableSingleton<RecordingsHandler>.Instance;
@@ -1002,7 +1002,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
     internal static bool CollectStand(string id)
     {
         if (!stands.TryGetValue(id, out var s) || s == null || s.root == null) return false;
-        if (FindCameraNear(Head(s), 1f) != null) { Say(CWLang.Get(CWText.CameraOnStand)); return false; }
+        if (FindCameraNear(Head(s), OnStandRange) != null) { Say(CWLang.Get(CWText.CameraOnStand)); return false; }
         Raise(DeleteCode, id);
         return true;
     }
