@@ -620,7 +620,7 @@ public class Plugin : BaseUnityPlugin, IOnEventCallback
         float h = s.height;
         float t = Mathf.InverseLerp(MinHeight, MaxHeight, h);
 
-        float hipY = Mathf.Lerp(0.42f, 0.7f, t);
+        float spread = Mathf.Lerp(0.42f, 0.7f, t);
         float topY = h - 0.2f;
 
         Vector3[] tops = new Vector3[3];
@@ -631,7 +631,7 @@ public class Plugin : BaseUnityPlugin, IOnEventCallback
             float ang = (90f + i * 120f) * Mathf.Deg2Rad;
             Vector3 dir = new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang));
             Vector3 top = new Vector3(0f, topY, 0f) + dir * 0.07f;
-            Vector3 tip = dir * hipY + new Vector3(0f, 0.03f, 0f);
+            Vector3 tip = dir * spread + new Vector3(0f, 0.03f, 0f);
             tops[i] = top;
             tips[i] = tip;
 

@@ -19,10 +19,10 @@ internal static class StandSkipAutoRecordPatch
         Transform t    = __instance.transform;
         // Uses the parent's position when there is one, so a held or placed camera is measured
         // from its holder.
-        Vector3   inst = t.parent != null ? t.parent.position : t.position;
+        Vector3   pos  = t.parent != null ? t.parent.position : t.position;
         // Only cameras within 1.2 units of a tripod are affected; all others run the original
         // code.
-        if (!Plugin.IsNearStand(inst, 1.2f)) return true;
+        if (!Plugin.IsNearStand(pos, 1.2f)) return true;
 
         Plugin.Log.LogInfo("[Stand] Tripoda yakin kamera: otomatik 4 saniyelik kayit iptal edildi.");
         // Kayıt bayrağı açık kaldıysa kapatılır.

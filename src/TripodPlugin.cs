@@ -86,9 +86,9 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         // Lock controls while the menu is open: no spawning or adjusting by accident.
         try
         {
-            var ciTt = AccessTools.Method(typeof(GlobalInputHandler), "CanTakeInput");
-            if (ciTt != null)
-                harmony.Patch(ciTt, postfix: new HarmonyMethod(typeof(TripodPlugin), nameof(BlockInputPostfix)));
+            var canTakeInput = AccessTools.Method(typeof(GlobalInputHandler), "CanTakeInput");
+            if (canTakeInput != null)
+                harmony.Patch(canTakeInput, postfix: new HarmonyMethod(typeof(TripodPlugin), nameof(BlockInputPostfix)));
         }
         catch (System.Exception e) { Log.LogWarning("[Patch] Input blocking not applied: " + e.Message); }
 
@@ -660,7 +660,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
 
         Color metal = new Color(0.62f, 0.64f, 0.67f), rubber = new Color(0.09f, 0.09f, 0.10f);
         Color blackMetal = new Color(0.04f, 0.04f, 0.04f), redM = new Color(0.95f, 0.45f, 0.10f);
-        Color ledOff = new Color(0.55f, 0.9f, 0.6f);
+        Color green = new Color(0.55f, 0.9f, 0.6f);
 
         float h = s.height;
         float lift = Mathf.InverseLerp(MinHeight, MaxHeight, h);
@@ -720,7 +720,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         Shape(PrimitiveType.Cylinder, head, new Vector3(0.08f, -0.06f, 0f), new Vector3(0.02f, 0.03f, 0.02f), redM, 0.2f, 0.5f, false).transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
         Shape(PrimitiveType.Sphere, head, new Vector3(0.115f, -0.06f, 0f), new Vector3(0.045f, 0.045f, 0.045f), redM, 0.2f, 0.5f, false);
         // Small green disc next to the LED.
-        Shape(PrimitiveType.Cylinder, head, new Vector3(0f, -0.055f, 0.062f), new Vector3(0.03f, 0.006f, 0.03f), ledOff, 0f, 0.8f, false).transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+        Shape(PrimitiveType.Cylinder, head, new Vector3(0f, -0.055f, 0.062f), new Vector3(0.03f, 0.006f, 0.03f), green, 0f, 0.8f, false).transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
         // The one functional LED, recolored at runtime.
         var led = Shape(PrimitiveType.Sphere, head, new Vector3(-0.055f, -0.05f, 0.064f), new Vector3(0.024f, 0.024f, 0.024f), new Color(0.2f, 0.03f, 0.03f), 0f, 0.9f, false).GetComponent<Renderer>();
         if (s.ledMat != null) Object.Destroy(s.ledMat); // the material of the geometry this rebuild replaces
