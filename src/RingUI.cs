@@ -32,13 +32,12 @@ internal static class RingUI
 
     private static Texture2D MakeTex()
     {
-        var t = new Texture2D(TexSize, TexSize, TextureFormat.RGBA32, false)
+        return new Texture2D(TexSize, TexSize, TextureFormat.RGBA32, false)
         {
             filterMode = FilterMode.Bilinear,
             wrapMode = TextureWrapMode.Clamp,
             hideFlags = HideFlags.HideAndDontSave,
         };
-        return t;
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ public class TripodItemBehaviour : ItemInstanceBehaviour
 
     private static bool CanPlaceHere()
     {
-        return TripodPlugin.TryGetPlacePoint(out var _);
+        return TripodPlugin.TryGetPlacePoint(out _);
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ public class TripodItemPlugin : BaseUnityPlugin
 
     void Awake()
     {
-        Log = base.Logger;
+        Log = Logger;
         itemMode = Config.Bind("Item", "ItemMode", true, "Sells the tripod in the shop as an item, planted by holding the primary button (false: the spawn key places tripods instead)");
         if (itemMode.Value) RegisterItem();
     }

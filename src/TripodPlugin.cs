@@ -56,7 +56,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
 
     void Awake()
     {
-        Log = base.Logger;
+        Log = Logger;
 
         spawnKey = Config.Bind("Keys", "SpawnStandKey", KeyCode.Z, "Places a tripod where you are looking");
         mountKey = Config.Bind("Keys", "MountCameraKey", KeyCode.X, "Mounts the nearby camera on the tripod / re-aims it");
@@ -426,7 +426,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
                 var data = DataOf(cam);
                 if (data != null)
                 {
-                    float yaw = System.Single.IsNaN(s.mountYaw) ? s.yaw : s.mountYaw;
+                    float yaw = float.IsNaN(s.mountYaw) ? s.yaw : s.mountYaw;
                     PhotonNetwork.RaiseEvent(MountCode,
                         new object[] { s.id, data.m_guid.ToString(), yaw },
                         opts, ExitGames.Client.Photon.SendOptions.SendReliable);
@@ -832,7 +832,7 @@ public class TripodPlugin : BaseUnityPlugin, IOnEventCallback
         bool heightChanged = !Mathf.Approximately(h, s.height);
         s.height = h; s.tilt = t;
         // Attached cameras: found before the rebuild since it deletes the head unit.
-        var mounted = new System.Collections.Generic.List<MountedCamera>();
+        var mounted = new List<MountedCamera>();
         foreach (var c in Object.FindObjectsByType<VideoCamera>(FindObjectsSortMode.None))
         {
             if (c.isHeld) continue;
